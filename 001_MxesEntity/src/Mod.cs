@@ -11,6 +11,10 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(MxesEntity.Mod), "MxesEntity", "1.0.0", "welroria")]
+[assembly: MelonGame]
+[assembly: MelonAdditionalDependencies("VannyMask")]
+
 namespace MxesEntity
 {
     // Companion for VannyMask. After uninterrupted use of the mask's AR mode, a rabbit entity

@@ -23,13 +23,13 @@ namespace VannyMask
         private static readonly float[] CurveGrain = { 0f, 0f, 0.736f, 0.87f, 1f, 0.43f };
 
         /// <summary>
-        /// Makes a quad at the origin of _fxRoot, sized by a.size, and returns its material through
+        /// Makes a quad at the origin of _fxRoot, sized by size, and returns its material through
         /// m so the caller can drive it later.
         /// </summary>
-        private UnityEngine.Renderer FxQuad(string n, Texture2D tex, int queue, out Material m, ref FxQuadArgs a)
+        private UnityEngine.Renderer FxQuad(string n, Texture2D tex, int queue, out Material m, Vector3 size)
         {
             m = UiMat(tex, queue);
-            return UiQuad(_fxRoot.transform, n, m, Vector3.zero, a.size);
+            return UiQuad(_fxRoot.transform, n, m, Vector3.zero, size);
         }
 
         // IMA ADPCM tables (89 steps)

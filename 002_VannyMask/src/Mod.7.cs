@@ -5,7 +5,6 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;

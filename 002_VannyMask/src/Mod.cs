@@ -6,6 +6,9 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.Rendering;
 
+[assembly: MelonInfo(typeof(VannyMask.Mod), "VannyMask", "1.0.0", "welroria")]
+[assembly: MelonGame]
+
 namespace VannyMask
 {
     public partial class Mod : MelonMod
