@@ -211,6 +211,7 @@ internal class Helpi
         if (chars >= CharCount && _end <= 0f) _end = _t;
         _lastChars = chars;
 
+        if (ContinuePressed != null && ContinuePressed()) Dismiss();
         if (!_out && _end > 0f && _t - _end >= HoldAfterText) Dismiss();
     }
 
