@@ -112,6 +112,7 @@ namespace Example
             Make("Slot", rig.transform, new Vector3(0.2f, 1f, 0f)).AddComponent<InventorySlotReceiver>();
             var physics = Make("PhysicsRig", rig.transform, Vector3.zero);
             Rig.physicsRig = physics.AddComponent<PhysicsRig>();
+            Make("Feet", physics.transform, new Vector3(0f, 0.1f, 0f)).AddComponent<SphereCollider>().radius = 0.1f;
             Rig.physicsRig.leftHand = MakeHand("Hand (left)", physics.transform, -0.25f);
             Rig.physicsRig.rightHand = MakeHand("Hand (right)", physics.transform, 0.25f);
             SceneStreamer.Session = new StreamSession { Level = new LevelCrate { Barcode = new Barcode(level) } };
@@ -137,7 +138,7 @@ namespace Example
             {
                 root.AddComponent<Rigidbody>();
                 root.AddComponent<InteractableHost>();
-                Make("mesh", root.transform, Vector3.zero, PrimitiveType.Cube, Vector3.one * 0.3f);
+                Make("mesh", root.transform, Vector3.zero, PrimitiveType.Cube, Vector3.one * 0.3f).AddComponent<Grip>();
                 return root;
             }
             if (kind == "npc")
@@ -194,6 +195,7 @@ namespace Example
 
         public Transform Item(string kind)
         {
+            if (kind == "prop") return GameObject.Scene.FirstOrDefault(g => g.name == "prop" && g.transform.parent == null)?.transform;
             var code = Barcodes[kind];
             var all = UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == code).ToList();
             return (all.FirstOrDefault(p => p.GetComponentInChildren<Grip>(true)?.HasAttachedHands() == true) ?? all.FirstOrDefault())?.transform;
@@ -359,6 +361,9 @@ namespace Example
                     }
                     return "no hand at the wrench";
                 case "move":
+                    // A worn mask rides along on the face, as it does while the player walks.
+                    foreach (var worn in UnityEngine.Object.FindObjectsOfType<Poolee>().Where(p => p.SpawnableCrate?.Barcode?.ID == Barcodes["mask"] && p.GetComponent<Rigidbody>().isKinematic))
+                        worn.transform.position += Vec(a, 1) - Rig.transform.position;
                     Rig.transform.position = Vec(a, 1);
                     return $"player at {Rig.transform.position}";
                 case "turn":
