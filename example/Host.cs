@@ -155,8 +155,9 @@ namespace Example
                     root.name = "Vanny Mask";
                     root.AddComponent<InteractableHost>();
                     Make("freddymaskart", root.transform, Vector3.zero, PrimitiveType.Cube, new Vector3(0.2f, 0.25f, 0.1f)).GetComponent<Collider>().enabled = false;
-                    var col = Make("freddymaskColliderNormal", root.transform, Vector3.zero);
-                    col.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.25f, 0.1f);
+                    // The prefab's collider part is at the scale VannyMask restores while worn (its ArtScale, 39.549).
+                    var col = Make("freddymaskColliderNormal", root.transform, Vector3.zero, null, Vector3.one * 39.549f);
+                    col.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.25f, 0.1f) / 39.549f;
                     col.AddComponent<Grip>();
                     Make("maskoff", root.transform, Vector3.zero).AddComponent<TakeOffScript>().gameObject.SetActive(false);
                     Make("mask", root.transform, Vector3.zero).SetActive(false);
@@ -359,6 +360,10 @@ namespace Example
                     }
                     return "no hand at the wrench";
                 case "move":
+                    // A mask on the face goes along, as it does while walking (VannyMask pins it to the head every frame).
+                    var face = Item("mask");
+                    if (face != null && face.GetComponent<Rigidbody>().isKinematic && Vector3.Distance(face.position, cam.position) < 0.8f)
+                        face.position += Vec(a, 1) - Rig.transform.position;
                     Rig.transform.position = Vec(a, 1);
                     return $"player at {Rig.transform.position}";
                 case "turn":
