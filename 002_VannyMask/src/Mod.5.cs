@@ -218,6 +218,7 @@ namespace VannyMask
             if (_staticWorld.Value)
                 foreach (var mr in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
                 {
+                    if (budget <= 0) break;
                     if (mr == null) continue;
                     budget -= AddRenderer(mr, false, from, r2);
                 }
