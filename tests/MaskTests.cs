@@ -82,10 +82,14 @@ namespace Tests
             p.Host.Item("mask").GetComponent<Rigidbody>().isKinematic = true;   // kinematic but 1.5 m away
             p.Do("wait 1", "set WornDelay 1", "grab right mask", "wear", "wait 0.9");
             p.Lacks("Vanny mask worn");
-            p.Do("wait 0.2", "move 0 0 0.6", "wait 0.1");   // 0.6 m in a frame: within 0.8
+            p.Do("wait 0.2");
             p.Has("Vanny mask worn");
+            p.Host.Item("mask").position += new Vector3(0f, 0f, 0.6f);   // 0.6 m off the face for a frame: within 0.8
+            p.Do("wait 0.1");
             p.Lacks("Vanny mask taken off");
-            p.Do("set WornMaxDistance 0.5", "move 0 0 1.2", "wait 0.1");
+            p.Do("set WornMaxDistance 0.5");
+            p.Host.Item("mask").position += new Vector3(0f, 0f, 0.6f);
+            p.Do("wait 0.1");
             p.Has("Vanny mask taken off");
         }
 
