@@ -293,8 +293,9 @@ namespace Example
                 hand.transform.position = wrench.position;
                 return "hand at the wrench";
             }
-            var rot = Quaternion.LookRotation(panel.TransformDirection(Vector3.up), panel.TransformDirection(Vector3.forward));
-            var dial = panel.TransformPoint(new Vector3(0.21f, 0f, -0.028f));
+            var plate = Child(panel, "VannyPlate") ?? panel;
+            var rot = Quaternion.LookRotation(plate.TransformDirection(Vector3.up), plate.TransformDirection(Vector3.forward));
+            var dial = plate.TransformPoint(new Vector3(0.21f, 0f, -0.028f));
             hand.transform.SetPositionAndRotation(dial - rot * new Vector3(0f, 0.148f, 0.012f), rot);
             return "wrench held to the dial";
         }
@@ -321,10 +322,13 @@ namespace Example
                     return Remove();
                 case "hand":
                     var hand = HandOf(a[1]);
-                    if (a[2] == "face") hand.transform.position = cam.position + cam.forward * 0.1f;
+                    // A hand holding an immovable (kinematic) item stays on its grip: only the controller moves.
+                    var mover = (hand.AttachedReceiver as Grip)?.GetComponentInParent<Rigidbody>()?.isKinematic == true ? hand.Controller.transform : hand.transform;
+                    hand.Controller.transform.localPosition = Vector3.zero;
+                    if (a[2] == "face") mover.position = cam.position + cam.forward * 0.1f;
                     else if (a[2] == "wrench") return HandToWrench(hand);
-                    else hand.transform.position = Vec(a, 2);
-                    return $"{a[1]} hand at {hand.transform.position}";
+                    else mover.position = Vec(a, 2);
+                    return mover == hand.transform ? $"{a[1]} hand at {hand.transform.position}" : $"{a[1]} controller at {mover.position}, the hand stays on the held item";
                 case "press":
                     var ctrl = HandOf(a[1]).Controller;
                     if (a[2] == "trigger") ctrl.primaryDown = true;
@@ -339,6 +343,7 @@ namespace Example
                     var gripCol = grip?.GetComponent<Collider>();
                     if (grip == null || (gripCol != null && !gripCol.enabled)) return $"no {a[2]} to grab";
                     HandOf(a[1]).transform.position = grip.transform.position;
+                    HandOf(a[1]).Controller.transform.localPosition = Vector3.zero;
                     grip.Attach(HandOf(a[1]));
                     return $"{a[1]} hand holds the {a[2]}";
                 case "release":
