@@ -11,7 +11,6 @@ namespace Il2CppSLZ.Marrow
     [System.Flags]
     public enum InteractionOptions
     {
-        None = 0,
         ForcePull = 1
     }
 

@@ -92,10 +92,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size])
-        {
-        }
-
         public Il2CppReferenceArray(T[] items) : base(items)
         {
         }

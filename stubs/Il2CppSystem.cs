@@ -10,12 +10,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => items.Count;
 
-        public T this[int index]
-        {
-            get => items[index];
-            set => items[index] = value;
-        }
-
         public void Add(T item)
         {
             items.Add(item);
@@ -24,11 +18,6 @@ namespace Il2CppSystem.Collections.Generic
         public bool Contains(T item)
         {
             return items.Contains(item);
-        }
-
-        public bool Remove(T item)
-        {
-            return items.Remove(item);
         }
     }
 }

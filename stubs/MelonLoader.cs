@@ -67,13 +67,11 @@ namespace MelonLoader
         public virtual void OnUpdate() { }
         public virtual void OnLateUpdate() { }
         public virtual void OnGUI() { }
-        public virtual void OnFixedUpdate() { }
     }
 
     public abstract class MelonMod : MelonBase
     {
         public virtual void OnSceneWasInitialized(int buildIndex, string sceneName) { }
-        public virtual void OnSceneWasLoaded(int buildIndex, string sceneName) { }
     }
 
     public static class MelonPreferences
@@ -85,7 +83,7 @@ namespace MelonLoader
             MelonPreferences_Category category = GetCategory(identifier);
             if (category == null)
             {
-                category = new MelonPreferences_Category(identifier, display_name ?? identifier);
+                category = new MelonPreferences_Category(identifier);
                 categories.Add(category);
             }
             return category;
@@ -105,13 +103,11 @@ namespace MelonLoader
     public class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         public List<MelonPreferences_Entry> Entries { get; } = new List<MelonPreferences_Entry>();
 
-        internal MelonPreferences_Category(string identifier, string displayName)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
         }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null, bool is_hidden = false, bool dont_save_default = false)
@@ -122,7 +118,7 @@ namespace MelonLoader
                 return existing as MelonPreferences_Entry<T>
                     ?? throw new InvalidOperationException("preference " + identifier + " already exists with type " + existing.ValueType.Name);
             }
-            var entry = new MelonPreferences_Entry<T>(identifier, display_name ?? identifier, description, default_value);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             Entries.Add(entry);
             return entry;
         }
@@ -136,17 +132,13 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
-        public string Description { get; }
         public abstract Type ValueType { get; }
         public abstract object BoxedValue { get; set; }
         public abstract object BoxedDefaultValue { get; }
 
-        protected MelonPreferences_Entry(string identifier, string displayName, string description)
+        protected MelonPreferences_Entry(string identifier)
         {
             Identifier = identifier;
-            DisplayName = displayName;
-            Description = description;
         }
     }
 
@@ -163,8 +155,8 @@ namespace MelonLoader
             set => Value = value is T t ? t : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
         }
 
-        internal MelonPreferences_Entry(string identifier, string displayName, string description, T defaultValue)
-            : base(identifier, displayName, description)
+        internal MelonPreferences_Entry(string identifier, T defaultValue)
+            : base(identifier)
         {
             DefaultValue = defaultValue;
             Value = defaultValue;
@@ -176,30 +168,19 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
         }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public string Developer { get; }
-        public string Name { get; }
-
         public MelonGameAttribute(string developer = null, string name = null)
         {
-            Developer = developer;
-            Name = name;
         }
     }
 

@@ -44,15 +44,6 @@ namespace UnityEngine
             for (int i = 0; i < src.Length; i++) this.data[(start + i) % this.data.Length] = src[i];
             return true;
         }
-
-        public bool GetData(Il2CppStructArray<float> data, int offsetSamples)
-        {
-            if (offsetSamples < 0 || offsetSamples >= samples) return false;
-            float[] dst = data.Items;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < dst.Length; i++) dst[i] = this.data[(start + i) % this.data.Length];
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour

@@ -10,14 +10,7 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -117,8 +110,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other is null && IsNull(this);
 
         public override int GetHashCode() => _id;
-
-        public override string ToString() => $"{name} ({GetType().FullName})";
     }
 
     public sealed class GameObject : Object
@@ -149,11 +140,8 @@ namespace UnityEngine
 
         public void SetActive(bool value) => _active = value;
 
-        internal bool IsAsset { get; private set; }
-
         internal void MakeAsset()
         {
-            IsAsset = true;
             Scene.Remove(this);
             foreach (var child in _transform.Children) child.gameObject.MakeAsset();
         }
@@ -378,8 +366,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root => _parent is null ? this : _parent.root;
-
         public int childCount => Children.Count;
 
         public Transform GetChild(int index) => Children[index];
@@ -404,8 +390,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -453,18 +437,6 @@ namespace UnityEngine
             set => _localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => _localRotation.eulerAngles;
-            set => _localRotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
 
         public Vector3 up => rotation * Vector3.up;
@@ -490,8 +462,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void LookAt(Vector3 worldPosition)
         {

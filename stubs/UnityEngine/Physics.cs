@@ -10,28 +10,23 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore = 1
     }
 
     public struct RaycastHit
     {
         private Vector3 m_Point;
-        private Vector3 m_Normal;
         private float m_Distance;
         private int m_ColliderID;
 
-        internal RaycastHit(Vector3 point, Vector3 normal, float distance, int colliderID)
+        internal RaycastHit(Vector3 point, float distance, int colliderID)
         {
             m_Point = point;
-            m_Normal = normal;
             m_Distance = distance;
             m_ColliderID = colliderID;
         }
 
         public Vector3 point { get { return m_Point; } set { m_Point = value; } }
-
-        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
 
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
 
@@ -44,7 +39,6 @@ namespace UnityEngine
     public class Physics
     {
         private const int DefaultRaycastLayers = ~(1 << 2);
-        private const int AllLayers = -1;
         private static readonly HashSet<(int, int)> s_Ignored = new HashSet<(int, int)>();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity)
@@ -166,9 +160,7 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                float[] n = new float[3];
-                n[axis] = d[axis] > 0f ? -1f : 1f;
-                hits.Add(new RaycastHit(origin + dir * enter, new Vector3(n[0], n[1], n[2]), enter, c.GetInstanceID()));
+                hits.Add(new RaycastHit(origin + dir * enter, enter, c.GetInstanceID()));
             }
             return hits;
         }
@@ -307,9 +299,5 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
 
         public float angularDrag { get; set; } = 0.05f;
-
-        public Vector3 velocity { get; set; }
-
-        public Vector3 angularVelocity { get; set; }
     }
 }

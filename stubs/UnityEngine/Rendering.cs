@@ -8,32 +8,32 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum CullMode { Off = 0 }
 
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum CompareFunction { Always = 8 }
 
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
 
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, R8 = 63 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightType { Point = 2 }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0 }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { }
 
-    public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
+    public enum StereoTargetEyeMask { Both = 3 }
 
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
+    public enum ScaleMode { ScaleToFit = 2 }
 
     public sealed class Mesh : Object
     {
@@ -45,7 +45,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        internal bool isDynamic { get; private set; }
         public int vertexCount => _vertices.Length;
 
         public Il2CppStructArray<Vector3> vertices
@@ -111,17 +110,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetTriangles(Il2CppStructArray<int> triangles, int submesh)
-        {
-            if (submesh < 0 || submesh >= _subMeshes.Count) { Error("Failed setting triangles. Submesh index is out of bounds."); return; }
-            int[] t = triangles;
-            if (!ValidTriangles(t)) return;
-            _subMeshes[submesh] = t;
-            RecalculateBounds();
-        }
-
-        public Il2CppStructArray<int> GetTriangles(int submesh) => new Il2CppStructArray<int>((int[])_subMeshes[submesh].Clone());
-
         public void Clear()
         {
             _vertices = new Vector3[0];
@@ -131,7 +119,9 @@ namespace UnityEngine
             bounds = default;
         }
 
-        public void MarkDynamic() => isDynamic = true;
+        public void MarkDynamic()
+        {
+        }
 
         public void RecalculateBounds()
         {
@@ -264,12 +254,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -375,8 +359,6 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
@@ -391,14 +373,6 @@ namespace UnityEngine
         {
             if (index < 0 || index >= _positions.Length) { Console.Error.WriteLine("[UnityEngine] LineRenderer.SetPosition index out of bounds!"); return; }
             _positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index) => _positions[index];
-
-        public void SetPositions(Il2CppStructArray<Vector3> positions)
-        {
-            Vector3[] p = positions;
-            Array.Copy(p, _positions, Math.Min(p.Length, _positions.Length));
         }
 
         internal override bool LocalBounds(out Bounds local, out Transform space)
@@ -489,28 +463,10 @@ namespace UnityEngine
             set => _renderQueue = value;
         }
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
         public Texture mainTexture
         {
             get => GetTexture("_MainTex");
             set => SetTexture("_MainTex", value);
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
         }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -525,9 +481,6 @@ namespace UnityEngine
 
         // Unity keeps integer properties as floats, so SetInt and SetFloat share one store.
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
@@ -540,13 +493,9 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out var v) ? v : null;
 
         public void SetTextureScale(string name, Vector2 value) => _scales[Shader.PropertyToID(name)] = value;
-        public Vector2 GetTextureScale(string name) => _scales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : new Vector2(1f, 1f);
         public void SetTextureOffset(string name, Vector2 value) => _offsets[Shader.PropertyToID(name)] = value;
-        public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(Shader.PropertyToID(name), out var v) ? v : new Vector2(0f, 0f);
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -569,11 +518,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Reinitialize(width, height, default);
         }
-
-        public TextureFormat format { get; private set; }
 
         public static Texture2D whiteTexture => _white != null ? _white : _white = Filled("UnityWhite", new Color32(255, 255, 255, 255));
         public static Texture2D blackTexture => _black != null ? _black : _black = Filled("UnityBlack", new Color32(0, 0, 0, 0));
@@ -607,8 +553,6 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= width || y >= height) return;
             pixels[y * width + x] = color;
         }
-
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
 
         public void Apply()
         {
@@ -677,9 +621,7 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 16f / 9f;
         public float nearClipPlane { get; set; } = 0.01f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
         public bool stereoEnabled { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
 

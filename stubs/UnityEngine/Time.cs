@@ -6,11 +6,7 @@ namespace UnityEngine
 {
     public class Time
     {
-        public static float time { get; private set; }
-
         public static float unscaledTime { get; private set; }
-
-        public static float deltaTime { get; private set; }
 
         public static float unscaledDeltaTime { get; private set; }
 
@@ -18,9 +14,7 @@ namespace UnityEngine
 
         internal static void Advance(float dt)
         {
-            time += dt;
             unscaledTime += dt;
-            deltaTime = dt;
             unscaledDeltaTime = dt;
             frameCount++;
         }

@@ -3,7 +3,7 @@
 // RectTransform, and RectTransform's offsets, size and anchored position relate as in Unity.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour
     {
