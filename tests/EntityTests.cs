@@ -150,10 +150,13 @@ public class EntityTests
     [Fact]
     public void M6_AFarPlayerMakesItRearmASolvedInhibitor()
     {
-        using var play = new Play(Worn.Append("spawn panel").Append("wait 2").ToArray());
-        // The wrench puzzle is another job's: the panel is marked solved where MxesEntity reads it.
+        using var play = new Play("spawn panel", "spawn wrench", "wait 1", "grab right wrench", "hand right wrench", "wait 0.02",
+            "grab right wrench", "wait 0.6", "twist 45", "wait 0.02");
+        InhibitorTests.TwistUntilSolved(play, 45f);
+        play.Do("hand right 0 1.1 0.3", "wait 0.1", "release right");
+        play.Do(Worn);
         var panel = ((IEnumerable)Get(play.Host.Mods[0], "_panels")).Cast<object>().Single();
-        panel.GetType().GetField("solved").SetValue(panel, true);
+        Assert.Equal(true, Get(panel, "solved"));
         Until(play, Appeared);
         var log = play.Since(() =>
         {

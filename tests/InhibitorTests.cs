@@ -27,6 +27,23 @@ namespace Tests
 
         private static GameObject Named(string name) => GameObject.Scene.FirstOrDefault(g => g.name == name);
 
+        // Drives the dial from the levels, starting from a twist of `at`: A is kept near the top of its
+        // band while B climbs, and B is fed through once it can reach its band before A leaves it.
+        internal static void TwistUntilSolved(Play p, float at)
+        {
+            var pn = Panel(p);
+            float[] lo = F<float[]>(pn, "bandLo"), hi = F<float[]>(pn, "bandHi"), lvl = F<float[]>(pn, "lvl");
+            float leak = F<float>(pn, "leak");
+            for (int i = 0; i < 600 && !p.Log.Contains("AR inhibitor OFF"); i++)
+            {
+                bool sprint = (lo[1] + 0.02f - lvl[1]) / 0.12f * leak * 0.5f <= lvl[0] - lo[0] - 0.02f;
+                float to = lvl[0] < hi[0] - 0.01f && !sprint ? 45f : 95f;
+                p.Do($"twist {to - at}");
+                at = to;
+                for (int f = 0; f < 6 && !p.Log.Contains("AR inhibitor OFF"); f++) p.Host.Frame();
+            }
+        }
+
         [Fact]
         public void PanelActivatesAndTheWrenchSolvesItsConduitPuzzle()
         {
@@ -53,19 +70,7 @@ namespace Tests
             p.Do("grab right wrench", "wait 0.6", "twist 45", "wait 0.02");
             Assert.True(Sounding("switch_turn"));
 
-            // Drives the dial from the levels: A is kept near the top of its band while B climbs,
-            // and B is fed through once it can reach its band before A leaves it.
-            var pn = Panel(p);
-            float[] lo = F<float[]>(pn, "bandLo"), hi = F<float[]>(pn, "bandHi"), lvl = F<float[]>(pn, "lvl");
-            float leak = F<float>(pn, "leak"), at = 45f;
-            for (int i = 0; i < 600 && !p.Log.Contains("AR inhibitor OFF"); i++)
-            {
-                bool sprint = (lo[1] + 0.02f - lvl[1]) / 0.12f * leak * 0.5f <= lvl[0] - lo[0] - 0.02f;
-                float to = lvl[0] < hi[0] - 0.01f && !sprint ? 45f : 95f;
-                p.Do($"twist {to - at}");
-                at = to;
-                for (int f = 0; f < 6 && !p.Log.Contains("AR inhibitor OFF"); f++) p.Host.Frame();
-            }
+            TwistUntilSolved(p, 45f);
             p.Has("conduit puzzle SOLVED", "AR inhibitor OFF");
             Assert.True(Sounding("sfx_AR_mask_canUse"));
             Assert.False(VannyMask.Mod.InhibitorActive);
