@@ -1,4 +1,4 @@
-// Stand-in for the game's own types (BONELAB / Marrow; the game's assemblies cannot be had here): rig, hands,
+// Stand-in for the game's own types (the game's assemblies cannot be had here): rig, hands,
 // controllers, grips, interactable hosts, health, pooling, crates and barcodes, scene streaming and the
 // radial-menu UI. They hold only the state the mods read or change; the host creates the components with
 // AddComponent, wires their references and sets the controller input through the internal hooks.
