@@ -287,16 +287,7 @@ namespace UnityEngine
             get
             {
                 if (!LocalBounds(out var local, out var space)) return new Bounds(transform.position, Vector3.zero);
-                Vector3 c = local.center, e = local.extents;
-                Vector3 min = default, max = default;
-                for (int i = 0; i < 8; i++)
-                {
-                    var corner = new Vector3(c.x + ((i & 1) == 0 ? -e.x : e.x), c.y + ((i & 2) == 0 ? -e.y : e.y), c.z + ((i & 4) == 0 ? -e.z : e.z));
-                    Vector3 p = space != null ? space.TransformPoint(corner) : corner;
-                    if (i == 0) { min = p; max = p; }
-                    else { min = Vector3.Min(min, p); max = Vector3.Max(max, p); }
-                }
-                return new Bounds((min + max) * 0.5f, max - min);
+                return Collider.WorldBox(local.center, local.extents, p => space != null ? space.TransformPoint(p) : p);
             }
         }
 
