@@ -192,6 +192,8 @@ namespace Example
             return root;
         }
 
+        private Hand[] Hands => new[] { Rig.physicsRig.leftHand, Rig.physicsRig.rightHand };
+
         public Hand HandOf(string side) => side == "left" ? Rig.physicsRig.leftHand : Rig.physicsRig.rightHand;
 
         public Transform Item(string kind)
@@ -211,7 +213,7 @@ namespace Example
         public void Frame()
         {
             Time.Advance(Step);
-            foreach (var hand in new[] { Rig.physicsRig.leftHand, Rig.physicsRig.rightHand })
+            foreach (var hand in Hands)
             {
                 var held = (hand.AttachedReceiver as Grip)?.GetComponentInParent<Rigidbody>();
                 if (held != null && !held.isKinematic) held.transform.SetPositionAndRotation(hand.transform.position, hand.transform.rotation);
@@ -226,8 +228,7 @@ namespace Example
             foreach (var mod in Mods) mod.OnGUI();
             UnityEngine.Object.EndOfFrame();
             Input.EndFrame();
-            Rig.physicsRig.leftHand.Controller.EndFrame();
-            Rig.physicsRig.rightHand.Controller.EndFrame();
+            foreach (var hand in Hands) hand.Controller.EndFrame();
         }
 
         public void Wait(float seconds)
@@ -255,7 +256,7 @@ namespace Example
             if (!Child(mask, "if False").GetComponent<PutOnScript>().enabled)
             {
                 if (!grip.HasAttachedHands()) grip.Attach(HandOf("right"));
-                foreach (var hand in new[] { Rig.physicsRig.leftHand, Rig.physicsRig.rightHand })
+                foreach (var hand in Hands)
                     if (hand.AttachedReceiver == grip) hand.transform.position = cam.position + cam.forward * 0.1f;
                 return "the mask is held to the face, but its put-on script is off";
             }
@@ -358,7 +359,7 @@ namespace Example
                     var panel = Item("panel");
                     if (panel == null) return "no panel";
                     var axis = panel.TransformDirection(Vector3.forward);
-                    foreach (var h in new[] { Rig.physicsRig.leftHand, Rig.physicsRig.rightHand })
+                    foreach (var h in Hands)
                     {
                         if (wrench == null || Vector3.Distance(h.transform.position, wrench.position) > 0.22f) continue;
                         var c = h.Controller.transform;
