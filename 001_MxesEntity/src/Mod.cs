@@ -434,6 +434,7 @@ namespace MxesEntity
             var additive = Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Transparent");
             if (additive != null)
             {
+                if (_glowMaterial != null) UnityEngine.Object.Destroy(_glowMaterial);
                 _glowMaterial = new Material(additive);
                 // Queue 3100 draws after Unity's default transparent queue of 3000.
                 _glowMaterial.renderQueue = 3100;

@@ -219,6 +219,7 @@ internal class Helpi
     {
         Active = false;
         if (_root != null && !_root.WasCollected) UnityEngine.Object.Destroy(_root);
+        foreach (var m in new[] { _mPanel, _mHelpi, _mText }) if (m != null) UnityEngine.Object.Destroy(m);
         _root = null;
     }
 }

@@ -66,6 +66,9 @@ namespace VannyMask
             {
                 _root = new GameObject("VannyHelpiBlurb");
                 _root.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                // A banner destroyed with its scene leaves its materials behind; they go before new
+                // ones are made.
+                if (_mBox != null) { UnityEngine.Object.Destroy(_mBox); UnityEngine.Object.Destroy(_mBarBg); UnityEngine.Object.Destroy(_mBar); }
                 // Render queues rise from box to bar, and the bar quads sit slightly toward the
                 // camera. So the bar draws over its back, and both draw over the box.
                 _mBox = Mat(ui, 4016);

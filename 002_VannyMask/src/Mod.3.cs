@@ -20,8 +20,8 @@ namespace VannyMask
             var b = Res(name); if (b == null) { LoggerInstance.Warning("missing sound " + name); return null; }
             try
             {
-                // walk the RIFF chunks for the format and the sample data
-                int pos = AmbBlocksPerStep, ch = 2, rate = 44100, bits = 16, fmt = 1;
+                // walk the RIFF chunks for the format and the sample data, after the 12-byte RIFF header
+                int pos = 12, ch = 2, rate = 44100, bits = 16, fmt = 1;
                 int data = 0, dlen = 0;
                 while (pos + 8 <= b.Length)
                 {

@@ -634,6 +634,8 @@ namespace VannyMask
             catch (Exception ex)
             {
                 _loadFailed = true;
+                // A shader set before the missing asset would let the next call pass as loaded.
+                _tintSh = null;
                 LoggerInstance.Error("Vanny Mask disabled, could not load its bundle: " + ex);
                 return false;
             }

@@ -135,11 +135,12 @@ namespace VannyMask
             if (_phaseLoop == null || _phaseLoop.WasCollected) return;
             float lv = vol * 0.45f;
             // Fade-in runs at lv per second, so it reaches full volume in 1 s. Fade-out takes
-            // ArOnAt seconds. With a volume setting of 1, lv is 0.45.
+            // ArOnAt seconds. With a volume setting of 1, lv is 0.45; a setting of 0 fades at that
+            // pace, as a step of 0 would leave the loop at its last volume.
             _phaseLoop.volume = Mathf.MoveTowards(
                 _phaseLoop.volume,
                 _inPallet ? lv : 0f,
-                dt * lv / (_inPallet ? 1f : ArOnAt));
+                dt * (lv > 0f ? lv : 0.45f) / (_inPallet ? 1f : ArOnAt));
             // The source is stopped only once it is silent and kept for reuse on the next entry.
             if (!_inPallet && _phaseLoop.volume <= 0f && _phaseLoop.isPlaying)
                 _phaseLoop.Stop();

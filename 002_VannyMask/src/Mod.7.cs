@@ -268,7 +268,7 @@ public partial class Mod : MelonMod
             // Per-panel try, so one failing panel does not stop the others.
             try
             {
-                if (pn.root.WasCollected || pn.root == null) { DropPanelAssets(pn); continue; }
+                if (pn.root == null || pn.root.WasCollected) { DropPanelAssets(pn); continue; }
                 // Solved panels that are still active are remembered by poolee instance ID in
                 // _keepSolved.
                 if (pn.solved && pn.poolee != null && !pn.poolee.WasCollected && pn.poolee.gameObject.activeInHierarchy)
